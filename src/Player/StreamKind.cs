@@ -1,0 +1,3 @@
+namespace ValsaRix.Player;
+
+public enum StreamKind { Live, Movie, Episode }
