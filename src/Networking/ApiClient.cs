@@ -39,7 +39,10 @@ public sealed class ApiClient
     _http = http ?? new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
     // Every request path starts with "/", so it replaces this base path instead of being appended
     // to it. That is why each path repeats "/api/public".
-    _http.BaseAddress = new Uri("https://api.tvservice.example/api/public");
+    // VALSARIX_API_BASE, when set, points the app at another server, such as the stand-in on this
+    // machine.
+    var apiBase = Environment.GetEnvironmentVariable("VALSARIX_API_BASE");
+    _http.BaseAddress = new Uri(string.IsNullOrWhiteSpace(apiBase) ? "https://api.tvservice.example/api/public" : apiBase);
   }
 
   private HttpRequestMessage Build(HttpMethod method, string path, object? body = null)
