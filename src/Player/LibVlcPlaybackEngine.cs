@@ -362,7 +362,9 @@ public sealed class LibVlcPlaybackEngine : IPlaybackEngine
         if (Volatile.Read(ref _released) != 0) return;
         _log.Add("VLC_ERROR", $"session={Session} attempt={_sourceAttempt}");
         // For live streams, an error after the first frame also switches to the next alternate.
-        TryFallbackOrFail("Error de reproducción de la señal de origen.");
+        // This runs on LibVLC's own event thread, where opening the next Media would wait for that
+        // same thread, so the fallback is handed to the thread pool.
+        ThreadPool.QueueUserWorkItem(_ => TryFallbackOrFail("Error de reproducción de la señal de origen."));
     }
 
     private void OnTimeChanged(object? sender, MediaPlayerTimeChangedEventArgs e)

@@ -120,6 +120,8 @@ namespace ValsaRix.UI
                     width,
                     height,
                     scale);
+                // The controller fits the picture to the same area, in physical pixels.
+                Services.Playback.SetSurfaceSize(width * scale, height * scale);
             }
             catch { }
         }
@@ -481,6 +483,9 @@ namespace ValsaRix.UI
             if (mediaPlayer != null)
             {
                 VideoSurface.SetMediaPlayer(mediaPlayer);
+                // The native engine draws in the MediaPlayerElement, which the VLC host would cover.
+                _vlcHost?.Hide();
+                Services.Log.Add("VLC_HOST_HIDDEN", $"kind={kind} engine=native");
             }
 
             // Paints the initial state; the update is queued on the dispatcher, not applied
@@ -701,6 +706,16 @@ namespace ValsaRix.UI
                     LoadingRing.IsActive = true;
                 }
                 GeometryText.Text = $"Imagen: {c.Geometry.Mode}";
+                // The native engine's picture follows the mode through the element's Stretch.
+                if (c.MediaPlayer != null)
+                {
+                    VideoSurface.Stretch = c.Geometry.Mode switch
+                    {
+                        GeometryMode.Ajustar => Microsoft.UI.Xaml.Media.Stretch.Uniform,
+                        GeometryMode.Original => Microsoft.UI.Xaml.Media.Stretch.None,
+                        _ => Microsoft.UI.Xaml.Media.Stretch.UniformToFill,
+                    };
+                }
                 QualityText.Text = c.QualityTier;
                 QualityBadge.Visibility = c.VideoWidth > 0 && c.VideoHeight > 0
                     ? Visibility.Visible
