@@ -57,7 +57,9 @@ public sealed class CatalogService
         // The key joins kind, category, page and search, with null and empty giving the same key.
         // Each key is in the queue at most once while it sits in the dictionary, because a hit
         // returns here before enqueueing.
-        if (_pageCache.TryGetValue(cacheKey, out var cached)) return cached;
+        // Favorites change with every toggle, so their pages are never kept.
+        var cacheable = kind != "favorites";
+        if (cacheable && _pageCache.TryGetValue(cacheKey, out var cached)) return cached;
 
         var filter = $"&page={page}&page_size={pageSize}";
         if (!string.IsNullOrWhiteSpace(categoryId)) filter += "&category_id=" + Uri.EscapeDataString(categoryId);
@@ -101,7 +103,8 @@ public sealed class CatalogService
             Str(e, "title") ?? Str(e, "name") ?? "—",
             Str(e, "image") ?? Str(e, "cover") ?? Str(e, "poster") ??
             Str(e, "icon") ?? Str(e, "logo") ?? Str(e, "stream_icon"),
-            kind, Str(e, "category_id"), Str(e, "container")))
+            // A row's own kind wins, so a favorite movie stays a movie on the favorites tab.
+            Str(e, "kind") is { Length: > 0 } own ? own : kind, Str(e, "category_id"), Str(e, "container")))
             .Where(i => i.Id.Length > 0).ToList();
 
         var first = items.FirstOrDefault();
@@ -124,8 +127,11 @@ public sealed class CatalogService
 
         var pageResult = new CatalogPage(items, page, hasMore, total);
 
-        _pageCache[cacheKey] = pageResult;
-        _cacheOrder.Enqueue(cacheKey);
+        if (cacheable)
+        {
+            _pageCache[cacheKey] = pageResult;
+            _cacheOrder.Enqueue(cacheKey);
+        }
 
         // Eviction is first-in, first-out by insertion. A cache hit returns early and never
         // re-queues its key, so a page that is read often still leaves after 24 newer pages.

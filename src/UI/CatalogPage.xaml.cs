@@ -416,6 +416,8 @@ public sealed partial class CatalogPage : Page
         _loading = true;
         // The ring appears only for the first page, not while appending.
         LoadingRing.IsActive = _items.Count == 0;
+        LoadMoreButton.Visibility = Visibility.Collapsed;
+        EmptyMessage.Visibility = Visibility.Collapsed;
         // Captured so a reset during the request discards this result instead of mixing it into
         // the new list.
         var currentToken = _cts.Token;
@@ -454,6 +456,8 @@ public sealed partial class CatalogPage : Page
             // Advanced only after a successful page. A failure leaves _page so the next call
             // retries the same page.
             _page++;
+            LoadMoreButton.Visibility = _hasMore ? Visibility.Visible : Visibility.Collapsed;
+            EmptyMessage.Visibility = _items.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         }
         catch (OperationCanceledException) { return; }
         catch { return; }
@@ -462,6 +466,12 @@ public sealed partial class CatalogPage : Page
             _loading = false;
             LoadingRing.IsActive = false;
         }
+    }
+
+    private void OnLoadMoreClicked(object sender, RoutedEventArgs e)
+    {
+        Services.Log.Add("CATALOG_LOAD_MORE", $"kind={_kind} page={_page}");
+        _ = LoadMoreAsync();
     }
 
     private void OnCategoryChanged(object sender, SelectionChangedEventArgs e)
@@ -495,10 +505,10 @@ public sealed partial class CatalogPage : Page
             return;
         }
 
-        if (tile.Kind == "live")
+        if (tile.Kind == "live" && _kind == "live")
         {
-            // A click on a live tile only selects it. The selection change starts the preview, and
-            // playback opens only through the button.
+            // On the live tab a click on a live tile only selects it. The selection change starts
+            // the preview, and playback opens only through the button. Elsewhere it plays at once.
             ItemsGrid.SelectedItem = tile;
             _previewTile = tile;
             OpenFullButton.IsEnabled = true;
@@ -508,4 +518,15 @@ public sealed partial class CatalogPage : Page
         await StopPreviewAsync();
         Frame.Navigate(typeof(PlayerPage), tile);
     }
+}
+
+/// <summary>
+/// Handed to PlayerPage for live playback: the chosen tile, the list around it and its position in
+/// that list.
+/// </summary>
+public sealed class LivePlaybackContext
+{
+    public CatalogTile Current { get; init; } = new();
+    public System.Collections.Generic.IReadOnlyList<CatalogTile> Channels { get; init; } = Array.Empty<CatalogTile>();
+    public int CurrentIndex { get; init; }
 }

@@ -253,6 +253,7 @@ namespace ValsaRix.UI
                 ? new Thickness(0, 52, 0, 104)
                 : new Thickness(0, 52, 0, 148);
             UpdateChannelButtons();
+            UpdateFavoriteButton();
             UpdateVlcHostBounds();
             Services.Log.Add("PLAYER_LAYOUT", $"kind={_tile?.Kind} live={isLive} fullscreen={_fullScreen}");
         }
@@ -268,6 +269,20 @@ namespace ValsaRix.UI
                                && !_liveFailureScheduled;
             PreviousChannelButton.IsEnabled = allowChanges;
             NextChannelButton.IsEnabled = allowChanges;
+        }
+
+        private void UpdateFavoriteButton()
+        {
+            var favorite = _tile != null && Services.Favorites.IsFavorite(_tile.Kind, _tile.Id);
+            FavoriteButton.Content = favorite ? "★ Favorito" : "☆ Favorito";
+        }
+
+        private void OnFavoriteClicked(object sender, RoutedEventArgs e)
+        {
+            if (_tile == null) return;
+            var favorite = Services.Favorites.Toggle(_tile.Kind, _tile.Id);
+            Services.Log.Add("FAVORITE_TOGGLE", $"kind={_tile.Kind} id={_tile.Id} favorite={favorite}");
+            UpdateFavoriteButton();
         }
 
         /// <summary>

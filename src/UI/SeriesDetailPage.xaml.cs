@@ -95,6 +95,7 @@ public sealed partial class SeriesDetailPage : Page
             && string.Equals(_seriesTile.Id, tile.Id, StringComparison.Ordinal);
 
         _seriesTile = tile;
+        UpdateFavoriteButton();
 
         if (sameSeries && _initialized)
         {
@@ -274,6 +275,20 @@ public sealed partial class SeriesDetailPage : Page
         };
 
         Frame.Navigate(typeof(PlayerPage), playerTile);
+    }
+
+    private void UpdateFavoriteButton()
+    {
+        var favorite = _seriesTile is not null && Services.Favorites.IsFavorite("series", _seriesTile.Id);
+        FavoriteButton.Content = favorite ? "★ Favorito" : "☆ Favorito";
+    }
+
+    private void OnFavoriteClicked(object sender, RoutedEventArgs e)
+    {
+        if (_seriesTile is null) return;
+        var favorite = Services.Favorites.Toggle("series", _seriesTile.Id);
+        Services.Log.Add("FAVORITE_TOGGLE", $"kind=series id={_seriesTile.Id} favorite={favorite}");
+        UpdateFavoriteButton();
     }
 
     private void OnBackClicked(object sender, RoutedEventArgs e)
