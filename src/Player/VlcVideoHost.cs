@@ -10,6 +10,7 @@ public sealed class VlcVideoHost : IDisposable
     private const uint WsChild = 0x40000000, WsClipSiblings = 0x04000000, WsClipChildren = 0x02000000;
     private const uint SwpNoSize = 0x0001, SwpNoMove = 0x0002, SwpNoZOrder = 0x0004, SwpNoActivate = 0x0010, SwpShowWindow = 0x0040;
     private const int SwHide = 0, BlackBrush = 4;
+    private const uint WmClose = 0x0010;
     // The delegate stays referenced for the whole process, because the registered class keeps
     // calling it.
     private static readonly WndProc DefaultProc = DefWindowProcW;
@@ -66,7 +67,9 @@ public sealed class VlcVideoHost : IDisposable
     public void Dispose()
     {
         if (Interlocked.Exchange(ref _disposed, 1) != 0) return;
-        DestroyWindow(Handle);
+        // Only the thread that created the window may destroy it; from any other thread (the
+        // preview disposes on the thread pool) WM_CLOSE asks that thread to do it.
+        if (!DestroyWindow(Handle)) PostMessageW(Handle, WmClose, 0, 0);
     }
 
     private static int Px(double dips, double scale) => (int)Math.Round(dips * scale);
@@ -92,6 +95,7 @@ public sealed class VlcVideoHost : IDisposable
     [DllImport("user32.dll")] private static extern bool SetWindowPos(nint hwnd, nint insertAfter, int x, int y, int cx, int cy, uint flags);
     [DllImport("user32.dll")] private static extern bool ShowWindow(nint hwnd, int cmd);
     [DllImport("user32.dll")] private static extern bool DestroyWindow(nint hwnd);
+    [DllImport("user32.dll")] private static extern bool PostMessageW(nint hwnd, uint msg, nint wParam, nint lParam);
     [DllImport("gdi32.dll")] private static extern nint GetStockObject(int index);
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] private static extern nint GetModuleHandleW(string? name);
 }
