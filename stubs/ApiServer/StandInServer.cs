@@ -113,10 +113,11 @@ public static class StandInServer
                         ? Results.Json(new { m.Id, m.Title, name = m.Title, image = Abs(req, m.Image ?? CatalogData.Poster), m.CategoryId, m.Container, m.Added, m.Year, m.Genre, m.Rating, m.Plot })
                         : NotFound();
                 case "play_live" or "play_movie" or "play_series":
+                    // An item without sources of its own plays the stand-in's clip.
                     var sources = kind switch
                     {
-                        "play_live" => catalog.Live.FirstOrDefault(i => i.Id == Q(req, "id"))?.Sources ?? Known(catalog.Live, req),
-                        "play_movie" => catalog.Vod.FirstOrDefault(i => i.Id == Q(req, "id"))?.Sources ?? Known(catalog.Vod, req),
+                        "play_live" => catalog.Live.FirstOrDefault(i => i.Id == Q(req, "id")) is { } ch ? ch.Sources ?? [CatalogData.Clip] : null,
+                        "play_movie" => catalog.Vod.FirstOrDefault(i => i.Id == Q(req, "id")) is { } mv ? mv.Sources ?? [CatalogData.Clip] : null,
                         _ => catalog.FindEpisode(Q(req, "id") ?? "") is { } e ? e.Sources ?? [CatalogData.Clip] : null
                     };
                     if (sources is null) return NotFound();
@@ -126,9 +127,6 @@ public static class StandInServer
                     return Results.Json(new { url = urls[0], ext = Path.GetExtension(path).TrimStart('.'), mime, sources = urls.Select(u => new { url = u }) });
                 default: return Error(400, "Tipo de contenido desconocido.");
             }
-
-            // An item without sources of its own plays the stand-in's clip.
-            List<string>? Known(List<Item> list, HttpRequest r) => list.Any(i => i.Id == Q(r, "id")) ? [CatalogData.Clip] : null;
 
             Row? Favorite(HttpRequest r, string favKind, string contentId)
             {
