@@ -38,16 +38,17 @@ public sealed class DiagnosticsLog
   private readonly Queue<DiagnosticsEntry> _entries = new(Capacity);
   private readonly object _lock = new();
 
-  // Patrones de saneado: URLs, credenciales accidentales (pass= token= apikey= user=),
-  // IPs, host suelto con dominio público, correo y hex largo.
+  // Patrones de saneado: URLs, credenciales accidentales (pass= token= apikey= user=, y el
+  // esquema de Authorization con su token), IPs, correo —antes que el host, que le quitaría el
+  // dominio—, host suelto con dominio público y hex largo.
   private static readonly (Regex Pattern, string Repl)[] Rules =
   {
     (new Regex(@"https?://[^\s""']+", RegexOptions.IgnoreCase), "[url]"),
-    (new Regex(@"\b(password|pass|pwd|token|apikey|api_key|secret|authorization|bearer)\b\s*[:=]\s*\S+", RegexOptions.IgnoreCase), "$1=[redacted]"),
+    (new Regex(@"\b(password|pass|pwd|token|apikey|api_key|secret|authorization|bearer)\b\s*[:=]\s*(?:(?:bearer|basic)\s+)?\S+", RegexOptions.IgnoreCase), "$1=[redacted]"),
     (new Regex(@"\b(username|user|usuario)\b\s*[:=]\s*\S+", RegexOptions.IgnoreCase), "$1=[redacted]"),
     (new Regex(@"\b\d{1,3}(\.\d{1,3}){3}\b"), "[ip]"),
-    (new Regex(@"\b[\w.-]+\.(com|net|org|tv|io|cl|es|xyz|top|club|me)\b", RegexOptions.IgnoreCase), "[host]"),
     (new Regex(@"\b[A-Za-z0-9._%+-]+@[A-Za-z0-9.-]+\b"), "[email]"),
+    (new Regex(@"\b[\w.-]+\.(com|net|org|tv|io|cl|es|xyz|top|club|me)\b", RegexOptions.IgnoreCase), "[host]"),
     // CÓDIGOS/credenciales en hex largo (≥32 chars: secretos, hashes):
     // jamás deben aparecer en el diagnóstico, aunque no vengan etiquetados.
     (new Regex(@"\b[A-Fa-f0-9]{32,}\b"), "[hash]"),

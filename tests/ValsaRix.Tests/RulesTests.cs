@@ -43,6 +43,8 @@ public class RulesTests
             "GET https://api.example.com/x?a=1 pass=hunter2 user=ana from 10.1.2.3 at cdn.provider.tv mail ana@mail.test " +
             new string('a', 40));
         Assert.Equal("GET [url] pass=[redacted] user=[redacted] from [ip] at [host] mail [email] [hash]", s);
+        Assert.Equal("auth authorization=[redacted] from [email]",
+            DiagnosticsLog.Sanitize("auth authorization: Bearer eyJhbGciOiJIUzI1NiJ9.eyJzdWIiOiIxIn0.c2ln from ana.perez@gmail.com"));
         Assert.Equal("", DiagnosticsLog.Sanitize("   "));
         Assert.Equal(240, DiagnosticsLog.Sanitize(new string('x', 500)).Length);
     }
