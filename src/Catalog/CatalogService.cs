@@ -312,14 +312,16 @@ public sealed class CatalogService
         _log.Add("SERIES_INFO", "id=" + seriesId + " root=" + rootState);
 
         // El backend puede cambiar de shape entre builds: root directo, wrapper
-        // `detail` o wrapper `item`. Probamos las 3 formas antes de descartar.
-        if (root.TryGetProperty("detail", out var detail) && detail.ValueKind == JsonValueKind.Object) root = detail;
-        else if (root.TryGetProperty("item", out var item) && item.ValueKind == JsonValueKind.Object) root = item;
+        // `detail` o wrapper `item`. Probamos las 3 formas antes de descartar. Un root que no es
+        // objeto (array o null) no tiene propiedades: da una serie sin temporadas.
+        var isObject = root.ValueKind == JsonValueKind.Object;
+        if (isObject && root.TryGetProperty("detail", out var detail) && detail.ValueKind == JsonValueKind.Object) root = detail;
+        else if (isObject && root.TryGetProperty("item", out var item) && item.ValueKind == JsonValueKind.Object) root = item;
 
         // This reads from the unwrapped root, whichever of the three shapes was found. Seasons and
         // episodes keep the order the server sent.
         var seasons = new List<SeriesSeason>();
-        if (root.TryGetProperty("seasons", out var seasonsEl) && seasonsEl.ValueKind == JsonValueKind.Array)
+        if (isObject && root.TryGetProperty("seasons", out var seasonsEl) && seasonsEl.ValueKind == JsonValueKind.Array)
         {
             foreach (var seasonEl in seasonsEl.EnumerateArray())
             {

@@ -1,4 +1,5 @@
 using ValsaRix.Catalog;
+using ValsaRix.Networking;
 using Xunit;
 
 namespace ValsaRix.Tests;
@@ -89,6 +90,23 @@ public class CatalogTests(StandInFixture standIn)
         Assert.Equal([1, 2, 3], detail.Seasons.Select(s => s.SeasonNumber));
         Assert.Equal([1, 2], detail.Seasons[0].Episodes.Select(e => e.EpisodeNumber!.Value));
         Assert.Equal("302101", detail.Seasons[0].Episodes[0].Id);
+    }
+
+    [Fact]
+    public async Task Series_info_with_an_array_root_gives_a_series_without_seasons()
+    {
+        var (_, identity, log, _) = await standIn.ActivatedClientAsync();
+        var catalog = new CatalogService(new ApiClient(log, new HttpClient(new Answer("[]"))), identity, log);
+        var detail = await catalog.SeriesInfoAsync("302");
+        Assert.Equal("302", detail!.Id);
+        Assert.Empty(detail.Seasons);
+    }
+
+    /// <summary>A server that answers every request with the same JSON body.</summary>
+    private sealed class Answer(string body) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+            => Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent(body) });
     }
 
     [Fact]
