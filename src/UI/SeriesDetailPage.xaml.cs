@@ -51,6 +51,8 @@ public sealed partial class SeriesDetailPage : Page
     private bool _initialized;
     private int _selectedSeasonIndex = -1;
     private string? _lastEpisodeId;
+    // Counts loads, so a load that finishes after a newer one has started leaves the page alone.
+    private int _loadCount;
 
     public SeriesDetailPage()
     {
@@ -126,10 +128,17 @@ public sealed partial class SeriesDetailPage : Page
         SeriesTitle.Text = _seriesTile.Title;
         SeriesInfo.Text = "Cargando información de la serie...";
         EpisodesTitle.Text = "Episodios";
+        var load = ++_loadCount;
 
         try
         {
-            _detail = await Services.Catalog.SeriesInfoAsync(_seriesTile.Id);
+            var detail = await Services.Catalog.SeriesInfoAsync(_seriesTile.Id);
+            if (load != _loadCount)
+            {
+                return;
+            }
+
+            _detail = detail;
 
             if (_detail is null)
             {
@@ -178,7 +187,10 @@ public sealed partial class SeriesDetailPage : Page
         }
         catch
         {
-            SeriesInfo.Text = "No se pudo cargar la serie. Inténtalo nuevamente.";
+            if (load == _loadCount)
+            {
+                SeriesInfo.Text = "No se pudo cargar la serie. Inténtalo nuevamente.";
+            }
         }
     }
 
