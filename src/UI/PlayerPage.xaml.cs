@@ -250,7 +250,7 @@ namespace ValsaRix.UI
             LiveStatusText.Visibility = isLive ? Visibility.Visible : Visibility.Collapsed;
             Osd.Height = isLive ? 124 : 148;
             LoadingOverlay.Margin = isLive
-                ? new Thickness(0, 52, 0, 104)
+                ? new Thickness(0, 52, 0, 124)
                 : new Thickness(0, 52, 0, 148);
             UpdateChannelButtons();
             UpdateFavoriteButton();
@@ -416,6 +416,12 @@ namespace ValsaRix.UI
 
                 Services.Log.Add("LIVE_RELEASE_END", $"elapsed_ms={releaseWatch.ElapsedMilliseconds}");
                 VideoSurface.SetMediaPlayer(null);
+
+                // Back or Escape during the release raised the generation: nothing new may start.
+                if (generation != Interlocked.Read(ref _playGeneration))
+                {
+                    return false;
+                }
             }
 
             // _tile changes only here, after resolve and release; every earlier failure leaves it
