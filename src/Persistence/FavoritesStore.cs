@@ -29,7 +29,8 @@ public sealed class FavoritesStore
     public bool Toggle(string kind, string id)
     {
         var key = Compose(kind, id); var now = !_favorites.Contains(key);
-        if (now) _favorites.Add(key); else _favorites.Remove(key);
+        // The lock keeps the pending sync, on a pool thread, from reading the set mid-change.
+        lock (_favorites) { if (now) _favorites.Add(key); else _favorites.Remove(key); }
         // Local state is saved before the server call. That call is not awaited, and a null
         // response queues the key for retry.
         _store.SetJson(Key, _favorites.ToList());
@@ -47,7 +48,8 @@ public sealed class FavoritesStore
             var parts = key.Split(':', 2); if (parts.Length != 2) continue;
             // This sends the current membership, not the value at toggle time, so repeated toggles
             // of one item resolve to the latest state.
-            var doc = await _api.ToggleFavoriteAsync(_identity.InstallationId, parts[0], parts[1], _favorites.Contains(key), ct).ConfigureAwait(false);
+            bool favorite; lock (_favorites) favorite = _favorites.Contains(key);
+            var doc = await _api.ToggleFavoriteAsync(_identity.InstallationId, parts[0], parts[1], favorite, ct).ConfigureAwait(false);
             if (doc is null) continue; doc.Dispose(); lock (_pending) { _pending.Remove(key); _store.SetJson(PendingKey, _pending); }
         }
     }

@@ -83,8 +83,9 @@ public sealed class EngineCoordinator
 
         try
         {
-            await engine.ReleaseAsync().ConfigureAwait(false);
-            await engine.DisposeAsync().ConfigureAwait(false);
+            // Dispose runs even when release throws, so the engine's native resources are freed.
+            try { await engine.ReleaseAsync().ConfigureAwait(false); }
+            finally { await engine.DisposeAsync().ConfigureAwait(false); }
         }
         catch (Exception ex)
         {

@@ -60,6 +60,8 @@ namespace ValsaRix.Player
                 await StopCoreAsync().ConfigureAwait(false);
                 return false;
             }
+            // A cancelled start tears down what it began, like a start whose sources all failed.
+            catch (OperationCanceledException) { await StopCoreAsync().ConfigureAwait(false); throw; }
             finally { _gate.Release(); }
         }
 

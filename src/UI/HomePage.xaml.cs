@@ -74,10 +74,13 @@ public sealed partial class HomePage : Page
     {
         // ConfigureAwait(true) keeps continuations on the UI thread, which every control update
         // here requires.
-        bool hasCache = await TryLoadCachedHomeAsync(_cts.Token).ConfigureAwait(true);
+        // The token is taken once: a later visit replaces _cts, and this load must still see its
+        // own token cancelled.
+        var ct = _cts.Token;
+        bool hasCache = await TryLoadCachedHomeAsync(ct).ConfigureAwait(true);
 
         // Leaving the page during the cache read stops here, before any status text is written.
-        if (_cts.IsCancellationRequested)
+        if (ct.IsCancellationRequested)
             return;
 
         if (hasCache)
@@ -91,7 +94,7 @@ public sealed partial class HomePage : Page
             ServiceStatusText.Text = "● Cargando...";
         }
 
-        await RefreshHomeAsync(hasCache).ConfigureAwait(true);
+        await RefreshHomeAsync(hasCache, ct).ConfigureAwait(true);
     }
 
     private async Task<bool> TryLoadCachedHomeAsync(CancellationToken ct)
@@ -142,27 +145,27 @@ public sealed partial class HomePage : Page
         }
     }
 
-    private async Task RefreshHomeAsync(bool hasCache)
+    private async Task RefreshHomeAsync(bool hasCache, CancellationToken ct)
     {
         RefreshPanel.Visibility = Visibility.Visible;
         RefreshRing.IsActive = true;
 
         try
         {
-            JsonDocument? document = await Services.Catalog.HomeRawAsync(_cts.Token).ConfigureAwait(true);
+            JsonDocument? document = await Services.Catalog.HomeRawAsync(ct).ConfigureAwait(true);
 
-            if (_cts.IsCancellationRequested)
+            if (ct.IsCancellationRequested)
                 return;
 
             if (document is null)
             {
                 // Pequeño reintento.
-                await Task.Delay(1200, _cts.Token).ConfigureAwait(true);
+                await Task.Delay(1200, ct).ConfigureAwait(true);
 
-                if (_cts.IsCancellationRequested)
+                if (ct.IsCancellationRequested)
                     return;
 
-                document = await Services.Catalog.HomeRawAsync(_cts.Token).ConfigureAwait(true);
+                document = await Services.Catalog.HomeRawAsync(ct).ConfigureAwait(true);
             }
 
             // This is still null after the retry. With a cache, the cached view stays on screen
@@ -182,10 +185,10 @@ public sealed partial class HomePage : Page
 
             using (document)
             {
-                RenderHome(document.RootElement, _cts.Token, fromCache: false);
+                RenderHome(document.RootElement, ct, fromCache: false);
                 // This save must stay inside the using block. Disposing the document invalidates
                 // every JsonElement taken from it, so GetRawText would throw after disposal.
-                await SaveHomeCacheAsync(document.RootElement, _cts.Token).ConfigureAwait(true);
+                await SaveHomeCacheAsync(document.RootElement, ct).ConfigureAwait(true);
             }
 
             RefreshText.Text = "Contenido actualizado";
