@@ -5,7 +5,7 @@ using ValsaRix.Networking;
 
 namespace ValsaRix.Catalog;
 
-/// <summary>Catálogo que viaja desde el servidor (acuerdo 12 §10.8). La TV sólo lee; nunca expone
+/// <summary>Catálogo que viaja desde el servidor. La TV sólo lee; nunca expone
 /// credenciales ni hosts Xtream.</summary>
 public sealed class CatalogService
 {
@@ -26,7 +26,7 @@ public sealed class CatalogService
         _log = log;
     }
 
-    /// <summary>Lista de categorías para app_plan. "live" usa live_categories; "vod" usa vod_categories;
+    /// <summary>Lista de categorías. "live" usa live_categories; "vod" usa vod_categories;
     /// cualquier otro tipo usa series_categories.</summary>
     public async Task<IReadOnlyList<CatalogCategory>> CategoriesAsync(string kind, CancellationToken ct = default)
     {
@@ -40,7 +40,7 @@ public sealed class CatalogService
             .Where(c => c.Id.Length > 0).ToList();
     }
 
-    /// <summary>Una página de items de app_plan para una categoría; <paramref name="search"/>
+    /// <summary>Una página de items para una categoría; <paramref name="search"/>
     /// busca en el texto indexado por el servidor. Devuelve también el total para
     /// que la interfaz muestre el contador real y permita cargar la siguiente
     /// página — nunca el límite de red como si fuese el catálogo entero.</summary>
@@ -155,7 +155,7 @@ public sealed class CatalogService
     /// <summary>Panel de Inicio: continuar viendo, destacados, recientes, favoritos, últimos
     /// canales. Devuelve el documento crudo para que la interfaz pinte solo lo
     /// que llegue — los nombres de las secciones y de sus campos aún varían
-    /// entre builds del servidor (QA_PHONE_GAPS §3 y §4).</summary>
+    /// entre builds del servidor.</summary>
     public async Task<JsonDocument?> HomeRawAsync(CancellationToken ct = default)
     {
         using var doc = await _api.HomeAsync(_identity.InstallationId, ct).ConfigureAwait(false);
@@ -296,8 +296,8 @@ public sealed class CatalogService
     public Task<JsonDocument?> InfoAsync(string kind, string id, CancellationToken ct = default)
         => _api.ContentAsync(_identity.InstallationId, kind == "series" ? "series_info" : "vod_info", "&id=" + Uri.EscapeDataString(id), ct);
 
-    /// <summary>Detalle de una serie con sus temporadas/episodios ya ordenados
-    /// (acuerdo 12 §10.9): la TV no conoce Xtream.</summary>
+    /// <summary>Detalle de una serie con sus temporadas/episodios ya ordenados:
+    /// la TV no conoce Xtream.</summary>
     public async Task<SeriesDetail?> SeriesInfoAsync(string seriesId, CancellationToken ct = default)
     {
         using var doc = await _api.ContentAsync(
@@ -352,8 +352,7 @@ public sealed class CatalogService
             seasons);
     }
 
-    /// <summary>Resuelve una URL reproducible y su extensión desde `/api/tv/playback`
-    /// (manual_contrato_api_v1.html, sección 11). Sin cache: cada llamada pide una URL
+    /// <summary>Resuelve una URL reproducible y su extensión. Sin cache: cada llamada pide una URL
     /// nueva porque las de Xtream caducan.</summary>
     public sealed record PlaybackResolution(string Url, string? Ext, string? Mime, IReadOnlyList<string> AlternateUrls);
 
@@ -392,8 +391,7 @@ public sealed class CatalogService
     }
 
     /// <summary>Descarta lo guardado para que el próximo entrar traiga datos
-    /// frescos: se llama al cerrar sesión y al terminar una carga manual
-    /// (acuerdo 12 §10.3).</summary>
+    /// frescos: se llama al cerrar sesión y al terminar una carga manual.</summary>
     public void ClearCache()
     {
         // The dictionary and the order queue are always cleared together. A queue key with no
