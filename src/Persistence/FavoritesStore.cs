@@ -28,14 +28,14 @@ public sealed class FavoritesStore
     public IReadOnlyList<string> All(string kind) => _favorites.Where(k => k.StartsWith(kind + ":", StringComparison.Ordinal)).Select(k => k[(kind.Length + 1)..]).ToList();
     public bool Toggle(string kind, string id)
     {
-        var key = Compose(kind, id); var now = !_favorites.Contains(key);
+        var key = Compose(kind, id); var favorite = !_favorites.Contains(key);
         // The lock keeps the pending sync, on a pool thread, from reading the set mid-change.
-        lock (_favorites) { if (now) _favorites.Add(key); else _favorites.Remove(key); }
+        lock (_favorites) { if (favorite) _favorites.Add(key); else _favorites.Remove(key); }
         // Local state is saved before the server call. That call is not awaited, and a null
         // response queues the key for retry.
         _store.SetJson(Key, _favorites.ToList());
-        _ = Task.Run(async () => { var doc = await _api.ToggleFavoriteAsync(_identity.InstallationId, kind, id, now).ConfigureAwait(false); if (doc is null) QueuePending(key); else doc.Dispose(); });
-        return now;
+        _ = Task.Run(async () => { var doc = await _api.ToggleFavoriteAsync(_identity.InstallationId, kind, id, favorite).ConfigureAwait(false); if (doc is null) QueuePending(key); else doc.Dispose(); });
+        return favorite;
     }
     private void QueuePending(string key) { lock (_pending) { if (!_pending.Contains(key)) _pending.Add(key); _store.SetJson(PendingKey, _pending); } }
     public async Task SyncPendingAsync(CancellationToken ct = default)

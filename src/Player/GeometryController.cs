@@ -57,15 +57,15 @@ public sealed class GeometryController
 
         // For 1920x1080 on 1280x1024: Ajustar gives 1280x720, Llenar about 1820x1024, Zoom at 1.15
         // gives 1472x828.
-        var fit = surfaceWidth / videoWidth;
-        var fit2 = surfaceHeight / videoHeight;
+        var widthScale = surfaceWidth / videoWidth;
+        var heightScale = surfaceHeight / videoHeight;
         var scale = Mode switch
         {
-            GeometryMode.Ajustar => Math.Min(fit, fit2),
-            GeometryMode.Llenar => Math.Max(fit, fit2),
-            GeometryMode.Zoom => Math.Min(fit, fit2) * Zoom,
+            GeometryMode.Ajustar => Math.Min(widthScale, heightScale),
+            GeometryMode.Llenar => Math.Max(widthScale, heightScale),
+            GeometryMode.Zoom => Math.Min(widthScale, heightScale) * Zoom,
             GeometryMode.Original => 1.0,
-            _ => Math.Min(fit, fit2)
+            _ => Math.Min(widthScale, heightScale)
         };
 
         return (videoWidth * scale, videoHeight * scale);

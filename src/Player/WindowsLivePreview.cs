@@ -49,13 +49,13 @@ namespace ValsaRix.Player
                 _host.SetBounds(x, y, width, height, scale); _host.Show();
                 _libVlc = new LibVLC("--no-video-title-show", "--network-caching=600", "--live-caching=600", "--no-sub-autodetect-file");
                 _player = new MediaPlayer(_libVlc) { Hwnd = _host.Handle, Mute = false, Volume = 100 };
-                foreach (var key in sources)
+                foreach (var url in sources)
                 {
                     ct.ThrowIfCancellationRequested();
                     if (generation != Interlocked.Read(ref _generation)) return false;
                     // The first source that reaches Playing wins, and the remaining ones are not
                     // tried.
-                    if (await TrySourceAsync(key, generation, ct).ConfigureAwait(false)) { IsPlaying = true; return true; }
+                    if (await TrySourceAsync(url, generation, ct).ConfigureAwait(false)) { IsPlaying = true; return true; }
                 }
                 await StopCoreAsync().ConfigureAwait(false);
                 return false;

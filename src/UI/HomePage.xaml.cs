@@ -654,7 +654,7 @@ public sealed partial class HomePage : Page
     {
         // Priority matches on Key and ContentType, both lowercased. "kids" matches any content
         // type.
-        string title = section.Key.ToLowerInvariant();
+        string key = section.Key.ToLowerInvariant();
         string type = section.ContentType.ToLowerInvariant();
 
         // Orden visual documentado:
@@ -662,14 +662,14 @@ public sealed partial class HomePage : Page
         // > Series featured > Deportes TV > Películas recomendadas
         // > Kids > Películas featured
 
-        if (type == "movie" && title == "premieres") return 10;
-        if (type == "live" && title == "featured") return 20;
-        if (type == "series" && title == "premieres") return 30;
-        if (type == "series" && title == "featured") return 31;
-        if (type == "live" && title == "sports") return 40;
-        if (type == "movie" && title == "recommended") return 50;
-        if (title == "kids") return 60;
-        if (type == "movie" && title == "featured") return 70;
+        if (type == "movie" && key == "premieres") return 10;
+        if (type == "live" && key == "featured") return 20;
+        if (type == "series" && key == "premieres") return 30;
+        if (type == "series" && key == "featured") return 31;
+        if (type == "live" && key == "sports") return 40;
+        if (type == "movie" && key == "recommended") return 50;
+        if (key == "kids") return 60;
+        if (type == "movie" && key == "featured") return 70;
 
         return 100;
     }
