@@ -81,7 +81,7 @@ public sealed class CatalogService
         // El backend ya calcula la página. Si por compatibilidad devuelve más filas
         // de las pedidas, la TV vuelve a cortarlas para que 2880 registros nunca
         // entren a la UI aunque el total sea grande.
-        List<System.Text.Json.JsonElement> rows;
+        List<JsonElement> rows;
         if (allRows.Count > pageSize)
         {
             // When the backend ignores paging and sends the whole list, this slices out the

@@ -85,7 +85,7 @@ public sealed class ApiClient
         // (la sanitización redacta host/URLs/IPs/credenciales).
         _log.Add("ERROR", $"http status={(int)resp.StatusCode} " +
           $"url={request.RequestUri} " +
-          $"body={Diagnostics.DiagnosticsLog.Sanitize(body)}");
+          $"body={DiagnosticsLog.Sanitize(body)}");
         return null;
       }
       // A success status with a blank body counts as a failure, just like an error status.
@@ -102,7 +102,7 @@ public sealed class ApiClient
       catch (JsonException ex)
       {
         _log.Add("ERROR", $"invalid_json url={request.RequestUri} " +
-          $"reason={Diagnostics.DiagnosticsLog.Sanitize(ex.Message)}");
+          $"reason={DiagnosticsLog.Sanitize(ex.Message)}");
         return null;
       }
     }
@@ -111,10 +111,10 @@ public sealed class ApiClient
     // HttpRequestException y el caso genérico se registran distinto.
     catch (HttpRequestException ex)
     {
-      _log.Add("ERROR", "network_http reason=" + Diagnostics.DiagnosticsLog.Sanitize(ex.Message));
+      _log.Add("ERROR", "network_http reason=" + DiagnosticsLog.Sanitize(ex.Message));
       return null;
     }
-    catch (Exception ex) { _log.Add("ERROR", "network reason=" + Diagnostics.DiagnosticsLog.Sanitize(ex.Message)); return null; }
+    catch (Exception ex) { _log.Add("ERROR", "network reason=" + DiagnosticsLog.Sanitize(ex.Message)); return null; }
   }
 
   public Task<JsonDocument?> RegisterAsync(string installationId, string friendlyCode, string deviceSecret, CancellationToken ct = default)

@@ -106,8 +106,7 @@ public sealed class NativePlaybackEngine : IPlaybackEngine
         if (player is null) return;
         try
         {
-            var ts = TimeSpan.FromSeconds(Math.Max(0, seconds));
-            player.PlaybackSession.Position = ts;
+            player.PlaybackSession.Position = TimeSpan.FromSeconds(Math.Max(0, seconds));
         }
         catch { }
     }
@@ -128,7 +127,7 @@ public sealed class NativePlaybackEngine : IPlaybackEngine
         // The attempt is captured so a timer left over from an older attempt stands down even if
         // its cancel was missed.
         var attemptForWatchdog = _sourceAttempt;
-        _ = System.Threading.Tasks.Task.Run(async () =>
+        _ = Task.Run(async () =>
         {
             try
             {
@@ -214,7 +213,7 @@ public sealed class NativePlaybackEngine : IPlaybackEngine
         _log.Add("MEDIA_OPENED", $"session={Session} attempt={_sourceAttempt}");
     }
 
-    private void OnPlaybackStateChanged(Windows.Media.Playback.MediaPlaybackSession sender, object args)
+    private void OnPlaybackStateChanged(MediaPlaybackSession sender, object args)
     {
         if (_released != 0) return;
         switch (sender.PlaybackState)
@@ -241,17 +240,16 @@ public sealed class NativePlaybackEngine : IPlaybackEngine
         }
     }
 
-    private void OnPositionChanged(Windows.Media.Playback.MediaPlaybackSession sender, object args)
+    private void OnPositionChanged(MediaPlaybackSession sender, object args)
     {
         if (_released != 0) return;
         try
         {
             // If reading session properties throws, that progress update is skipped.
-            var dur = sender.NaturalDuration;
             Event?.Invoke(new EngineEvent.Progress(
                 Session,
                 sender.Position.TotalSeconds,
-                dur.TotalSeconds));
+                sender.NaturalDuration.TotalSeconds));
         }
         catch { }
     }
@@ -259,8 +257,7 @@ public sealed class NativePlaybackEngine : IPlaybackEngine
     private void OnMediaFailed(MediaPlayer sender, MediaPlayerFailedEventArgs args)
     {
         if (_released != 0) return;
-        var raw = args.Error.ToString();
-        var msg = DiagnosticsLog.Sanitize(raw);
+        var msg = DiagnosticsLog.Sanitize(args.Error.ToString());
         _log.Add("LIVE_MEDIA_FAILED", $"session={Session} attempt={_sourceAttempt} reason={msg}");
         // Only live streams fall back. Other kinds report the sanitized error at once.
         if (_currentKind == StreamKind.Live)

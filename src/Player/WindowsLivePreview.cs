@@ -12,7 +12,8 @@ namespace ValsaRix.Player
     /// </summary>
     public sealed class WindowsLivePreview : IAsyncDisposable
     {
-        private static readonly TimeSpan SourceTimeout = TimeSpan.FromMilliseconds(4500);        private readonly nint _parentHwnd;
+        private static readonly TimeSpan SourceTimeout = TimeSpan.FromMilliseconds(4500);
+        private readonly nint _parentHwnd;
         private readonly SemaphoreSlim _gate = new(1, 1);
         private LibVLC? _libVlc;
         private MediaPlayer? _player;
