@@ -38,7 +38,7 @@ public sealed partial class CatalogPage : Page
     private bool _initialLiveSelectionApplied;
     private string? _categoryId, _search;
     private string _currentTag = "live";
-    private ValsaRix.Player.WindowsLivePreview? _preview;
+    private WindowsLivePreview? _preview;
     private CatalogTile? _previewTile;
 
     public CatalogPage()
@@ -165,7 +165,7 @@ public sealed partial class CatalogPage : Page
 
         Services.Log.Add("PREVIEW_RESOLVE_START", "id=" + tile.Id);
 
-        ValsaRix.Catalog.CatalogService.PlaybackResolution? resolution;
+        CatalogService.PlaybackResolution? resolution;
         try
         {
             resolution = await Services.Catalog.ResolvePlaybackAsync("play_live", "&id=" + Uri.EscapeDataString(tile.Id), resolveCts.Token);
@@ -191,7 +191,7 @@ public sealed partial class CatalogPage : Page
         if (resolution.AlternateUrls != null) urls.AddRange(resolution.AlternateUrls);
 
         // Created once and reused for every later preview on this page.
-        _preview ??= new ValsaRix.Player.WindowsLivePreview(ValsaRix.App.App.MainWindow!.WindowHandle);
+        _preview ??= new WindowsLivePreview(ValsaRix.App.App.MainWindow!.WindowHandle);
         var bounds = GetPreviewBounds();
         // The surface may not be laid out yet. A zero or tiny size, including the failed-transform
         // result, skips starting playback.
@@ -217,7 +217,7 @@ public sealed partial class CatalogPage : Page
             // Position is relative to the window root. The scale lets the player convert to
             // physical pixels: at 1.5 a 406-wide surface (430 minus 2×12 padding) covers 609
             // pixels.
-            var p = PreviewSurface.TransformToVisual(null).TransformPoint(new Windows.Foundation.Point(0, 0));
+            var p = PreviewSurface.TransformToVisual(null).TransformPoint(new Point(0, 0));
             double scale = XamlRoot?.RasterizationScale ?? 1.0;
             return (p.X, p.Y, PreviewSurface.ActualWidth, PreviewSurface.ActualHeight, scale);
         }
@@ -486,7 +486,7 @@ public sealed partial class CatalogPage : Page
 
     private void OnSearchKeyDown(object sender, Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
     {
-        if (e.Key != Windows.System.VirtualKey.Enter) return;
+        if (e.Key != VirtualKey.Enter) return;
         // Blank input clears the search filter rather than searching for whitespace.
         _search = string.IsNullOrWhiteSpace(SearchBox.Text) ? null : SearchBox.Text.Trim();
         ResetResults();

@@ -111,11 +111,10 @@ namespace ValsaRix.UI
                 // live, 148 otherwise).
                 var bottomPanelHeight = _fullScreen ? 0d : (live ? 124d : 148d);
                 var topPanelHeight = _fullScreen ? 0d : 52d;
-                var horizontalPadding = 0d;
-                var width = Math.Max(1, VideoSurface.ActualWidth - horizontalPadding * 2d);
+                var width = Math.Max(1, VideoSurface.ActualWidth);
                 var height = Math.Max(1, VideoSurface.ActualHeight - topPanelHeight - bottomPanelHeight);
                 _vlcHost.SetBounds(
-                    topLeft.X + horizontalPadding,
+                    topLeft.X,
                     topLeft.Y + topPanelHeight,
                     width,
                     height,
@@ -548,17 +547,15 @@ namespace ValsaRix.UI
                     if (cts.IsCancellationRequested || _exiting) return;
                     if (generation != Interlocked.Read(ref _playGeneration)) return;
 
-                    var service = Services;
                     // A first frame within the 15 s ends the watchdog without any UI change.
-                    if (service.Playback.HasFirstFrame) return;
+                    if (Services.Playback.HasFirstFrame) return;
 
-                    service.Log.Add(
+                    Services.Log.Add(
                         "LIVE_TIMEOUT",
                         $"id={tile.Id} timeout={LiveHardTimeoutSeconds}s");
 
                     DispatcherQueue.TryEnqueue(() => _ = ShowLiveFailureAsync(generation));
                 }
-                catch (TaskCanceledException) { }
                 catch (OperationCanceledException) { }
                 catch (Exception ex)
                 {
@@ -710,8 +707,7 @@ namespace ValsaRix.UI
                 // visible, sin reintentar el canal.
                 if (_tile?.Kind == "live" && c.State == PlaybackState.Failed)
                 {
-                    var gen = Interlocked.Read(ref _playGeneration);
-                    _ = ShowLiveFailureAsync(gen);
+                    _ = ShowLiveFailureAsync(Interlocked.Read(ref _playGeneration));
                     return;
                 }
                 // A first frame cancels the watchdog; it has no other way to learn of success

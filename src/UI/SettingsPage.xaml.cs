@@ -29,8 +29,8 @@ public sealed partial class SettingsPage : Page
         DiagMessage.Text = "Verificando...";
         try
         {
-            using var doc = await App.App.Services.Api.BenchAuthAsync(
-                App.App.Services.Identity.InstallationId,
+            using var doc = await Services.Api.BenchAuthAsync(
+                Services.Identity.InstallationId,
                 code);
 
             // A null reply means the code was refused; an exception means the check itself failed,
